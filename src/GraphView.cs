@@ -112,6 +112,10 @@ namespace AutomotiveLogViewer
         float LaneTitleHeight { get { return Compact ? (overlay ? 0f : 12f) : 18f; } }
         float LaneBottomPadding { get { return Compact ? 3f : 5f; } }
         public string AxisLabel { get; set; }
+        /// <summary>
+        /// Set on the graph that has focus, the one whose channels the sidebar edits.
+        /// </summary>
+        internal bool Active { get; set; }
 
         string SourceChannelName(int channel)
         {

@@ -118,7 +118,7 @@ namespace AutomotiveLogViewer
             branding.Controls.Add(new BrandHeader { Dock = DockStyle.Fill });
             saveConfigurationButton.Dock = DockStyle.Right;
             saveConfigurationButton.Width = 185;
-            saveConfigurationButton.Click += async (sender, e) => await SaveConfigurationAsync();
+            saveConfigurationButton.Click += async (sender, e) => await SaveConfigurationAsync(true);
             branding.Controls.Add(saveConfigurationButton);
             upgradeButton.Dock = DockStyle.Right;
             upgradeButton.Width = 245;
@@ -139,7 +139,7 @@ namespace AutomotiveLogViewer
             var top = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
             openButton.Text = "Open log...";
             openButton.Width = 105; openButton.Height = 28;
-            openButton.Click += delegate { ChooseFile(); };
+            openButton.Click += OpenFile_Click;
             demoButton.Text = "Load demo";
             demoButton.Width = 100; demoButton.Height = 28;
             demoButton.Click += async delegate { await LoadDemoAsync(); };
@@ -165,7 +165,7 @@ namespace AutomotiveLogViewer
             for (var topic = 0; topic < HelpTopics.Length; topic++) { var currentTopic = topic; help.DropDownItems.Add(HelpTopics[topic], null, delegate { ShowHelpTopic(currentTopic); }); }
             helpMenu.Items.Add(help);
             help.DropDownItems.Add(new ToolStripSeparator());
-            help.DropDownItems.Add("Inspect native log (.kdlg)...", null, delegate { ChooseNativeLog(); });
+            help.DropDownItems.Add("Inspect native log (.kdlg)...", null, InspectNativeFile_Click);
             help.DropDownItems.Add("Import notices...", null, delegate { ShowImportNotices(); });
 
             summary.Dock = DockStyle.Fill;
@@ -186,7 +186,7 @@ namespace AutomotiveLogViewer
             graphsNavigation.Click += delegate { views.SelectedIndex = 0; };
             dashboardNavigation.Click += delegate { ShowDashboard(); };
             navigation.Controls.Add(summary);
-            referenceButton.Click += delegate { ChooseCsvReference(); };
+            referenceButton.Click += AttachSecondLog_Click;
             navigation.Controls.Add(referenceButton);
             removeReferenceButton.Click += delegate { RemoveCsvReference(); };
             navigation.Controls.Add(removeReferenceButton);
@@ -304,8 +304,8 @@ namespace AutomotiveLogViewer
                 panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
                 panel.Controls.Add(list, 0, 0);
                 var shortcuts = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
-                shortcuts.Controls.Add(MakeButton("Select all", delegate { Schedule(delegate { SetAll(currentIndex, true); }); }));
-                shortcuts.Controls.Add(MakeButton("Clear", delegate { Schedule(delegate { SetAll(currentIndex, false); }); }));
+                shortcuts.Controls.Add(MakeButton("Select all", delegate { Schedule(delegate { SetSourceChannels(currentIndex, true); }); }));
+                shortcuts.Controls.Add(MakeButton("Clear", delegate { Schedule(delegate { SetSourceChannels(currentIndex, false); }); }));
                 panel.Controls.Add(shortcuts, 0, 1);
                 frame.Controls.Add(panel);
                 channelLists.Controls.Add(frame, 0, index);
@@ -340,17 +340,17 @@ namespace AutomotiveLogViewer
                 var currentIndex = index;
                 graph.Dock = DockStyle.Fill;
                 graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectInterval(currentIndex, row); }); };
-                graph.ViewChanged += delegate { Schedule(delegate { SyncGraph(currentIndex); }); };
-                graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomSamples(currentIndex, start, end); }); };
-                graph.ZoomOutRequested += delegate { Schedule(delegate { RecoverComparisonZoom(currentIndex); }); };
-                graph.WheelZoomRequested += delegate(double factor) { Schedule(delegate { WheelZoomComparison(currentIndex, factor); }); };
+                graph.ViewChanged += delegate { Schedule(delegate { SynchronizeView(graph); }); };
+                graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomHighlighted(graph, start, end); }); };
+                graph.ZoomOutRequested += delegate { Schedule(delegate { ZoomOutBoth(graph); }); };
+                graph.WheelZoomRequested += delegate(double factor) { Schedule(delegate { ZoomBoth(graph, factor); }); };
                 graph.ResetZoomRequested += delegate { ResetZoom(); };
                 graph.ChannelColorChanged += delegate(int channel, Color color) { Schedule(delegate { AssignGraphColor(currentIndex, channel, color); }); };
                 // Exactly one graph is flagged Active: the one that received focus.
                 graph.Enter += delegate { activeGraph = currentIndex; foreach (var other in graphs) other.Active = other == graph; UpdateGraphGroups(); UpdateSelection(); UpdateExportScopeControl(); };
                 // Only a plain left click activates another graph; clicks with Ctrl, Alt or Shift
                 // leave the active graph unchanged.
-                graph.MouseDown += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left && (Control.ModifierKeys & (Keys.Control | Keys.Alt)) == Keys.None && (Control.ModifierKeys & Keys.Shift) == Keys.None && activeGraph != currentIndex) ActivateGraph(currentIndex); };
+                graph.MouseDown += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left && (Control.ModifierKeys & (Keys.Control | Keys.Alt)) == Keys.None && (Control.ModifierKeys & Keys.Shift) == Keys.None && activeGraph != currentIndex) SelectGraph(currentIndex); };
                 var frame = new GraphPanelFrame { Text = "Graph " + (index + 1), Dock = DockStyle.Fill, Padding = new Padding(4, 17, 4, 4) };
                 graphGroups[index] = frame;
                 frame.Controls.Add(graph);
@@ -432,7 +432,7 @@ namespace AutomotiveLogViewer
             {
                 var files = (string[])e.Data.GetData(DataFormats.FileDrop);
                 // Only the first dropped file is loaded; any others are ignored.
-                if (files.Length > 0) await LoadAsync(files[0]);
+                if (files.Length > 0) await LoadFile(files[0]);
             };
             KeyDown += delegate(object sender, KeyEventArgs e)
             {
@@ -462,11 +462,11 @@ namespace AutomotiveLogViewer
                         }
                     }
                 }
-                if (e.Control && e.KeyCode == Keys.O) { ChooseFile(); e.SuppressKeyPress = true; }
+                if (e.Control && e.KeyCode == Keys.O) { OpenFile_Click(this, EventArgs.Empty); e.SuppressKeyPress = true; }
                 if (e.KeyCode == Keys.F1) { ShowHelpTopic(0); e.SuppressKeyPress = true; }
             };
             // The initial files are loaded only once the window is visible.
-            Shown += async delegate { await LoadInitialAsync(initialFile, initialReference); };
+            Shown += async delegate { await RestoreConfigurationAsync(initialFile, initialReference); };
             ConfigurePersistence();
             AppTheme.Apply(this);
             // Set after AppTheme.Apply, so the accent colour takes precedence over the themed

@@ -154,9 +154,9 @@ namespace AutomotiveLogViewer {
         void RefreshComparisonChannels() {
             if (!comparisonReady || log == null || log.ComparisonPairs == null) return;
             // Each graph owns two comparison graphs at activeGraph * 2 + side. Side 0 takes
-            // Primary-role slots and side 1 takes Second-role slots.
+            // columns before PrimaryColumnCount and side 1 the second log's columns.
             for (int side = 0; side < 2; side++) comparisonGraphs[activeGraph * 2 + side]
-                .SetChannels(graphChannels[activeGraph].Where(c => log.Slots[c].Role == (side == 0 ? AlignmentRole.Primary : AlignmentRole.Second)).OrderBy(c => c), false);
+                .SetChannels(graphChannels[activeGraph].Where(c => (c < log.PrimaryColumnCount) == (side == 0)).OrderBy(c => c), false);
         }
         List<int> SelectedChannels() { return graphChannels[activeGraph].OrderBy(i => i).ToList(); }
 
@@ -266,7 +266,7 @@ namespace AutomotiveLogViewer {
             // Captures the comparison layout when its tab is shown, otherwise the graph stack.
             Control target = comparisonPage != null && views.SelectedTab == comparisonPage ? (Control)comparisonLayout : graphStack;
             using (Bitmap bitmap = new Bitmap(target.Width, target.Height)) {
-                target.DrawToBitmap(bitmap, target.ClientRectangle);
+                using (Graphics graphics = Graphics.FromImage(bitmap)) DrawControlTree(target, graphics, Point.Empty);
                 bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             }
         }

@@ -77,13 +77,13 @@ private async void ConfigurationFormClosing(object sender, FormClosingEventArgs 
     configurationClosed = true;
     Close();
 }
-private async Task RestoreConfigurationAsync(string initialFile, string initialReference) {
+private async Task RestoreConfigurationCoreAsync(string initialFile, string initialReference) {
     // While this flag is set, timer ticks do not save the half-restored state.
     restoringConfiguration = true;
     try {
         if (configurationPath != null) {
             try {
-                rememberedConfiguration = await Task.Run<ViewerConfiguration>(gy);
+                rememberedConfiguration = await Task.Run<ViewerConfiguration>(SoleComparisonAlignment);
             }
             catch (Exception c) {
                 // Only exceptions that ConfigurationException accepts become notices; anything

@@ -9,7 +9,7 @@ namespace AutomotiveLogViewer;
 
 public sealed partial class MainForm : Form
 {
-    private async System.Threading.Tasks.Task RestoreConfigurationAsync(string overrideSource, string overrideReference)
+    private async System.Threading.Tasks.Task ApplyRememberedConfigurationAsync()
     {
         ViewerConfiguration configuration = FreeConfiguration(rememberedConfiguration);
         if (configuration == null || log == null || IsDisposed) return;
@@ -21,7 +21,7 @@ public sealed partial class MainForm : Form
         if (nativeTimeline.SuggestedTimeColumn < 0) primary = 0;
         if (primary != 0 || second != 0)
         {
-            LogData shifted = await System.Threading.Tasks.Task.Run(() => new CsvLog(nativeTimeline.Columns, nativeTimeline.Rows, true, nativeTimeline.SuggestedTimeColumn, primary, secondLog?.Columns, secondLog?.Rows, secondLog?.SuggestedTimeColumn ?? -1, second));
+            LogData shifted = await System.Threading.Tasks.Task.Run(() => secondLog != null ? LogComparison.Combine(nativeTimeline, secondLog, primary, second) : ShiftSingleLog(nativeTimeline, primary));
             // The form can close while the shifted log is built off the UI thread.
             if (IsDisposed) return;
             ApplyLog(shifted, false);

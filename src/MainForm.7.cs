@@ -54,7 +54,7 @@ namespace AutomotiveLogViewer
             }
         }
 
-        private async System.Threading.Tasks.Task<Boolean> LoadFile(string path)
+        private async System.Threading.Tasks.Task<Boolean> LoadFile(string path, LogData demo = null)
         {
             if (loading)
                 return false;
@@ -74,7 +74,7 @@ namespace AutomotiveLogViewer
             {
                 bool nativeKdlg = string.Equals(Path.GetExtension(path), ".kdlg", StringComparison.OrdinalIgnoreCase);
                 status.Text = "Reading log...";
-                LogData data = await Task.Run(() => LogComparison.Load(path));
+                LogData data = demo ?? await Task.Run(() => LogComparison.Load(path));
                 // Keeps the primary log uncombined. Second logs are later combined against this,
                 // not against the merged data shown.
                 LogData nativeBase = data;
@@ -108,8 +108,11 @@ namespace AutomotiveLogViewer
                 // the next load.
                 if (!nativeKdlg)
                     retainedCsvReference = null;
-                // Slot 0 holds the primary path; slot 1 holds the second log.
-                RememberSourcePath(0, path);
+                // Slot 0 holds the primary path; slot 1 holds the second log. A demo has no path.
+                if (demo == null)
+                    RememberSourcePath(0, path);
+                else
+                    sourcePaths[0] = null;
                 // Remembered settings are not reapplied during a restore, which is already
                 // applying them.
                 if (!restoringConfiguration)
@@ -180,17 +183,20 @@ namespace AutomotiveLogViewer
                 LogData reference = await Task.Run(() => LogComparison.Load(path));
                 // Combines with the uncombined primary, so an earlier second log is replaced
                 // rather than stacked.
-                LogData combined = await Task.Run(() => LogComparison.Combine(nativeTimeline, reference, 0, 0));
+                // A CSV whose timestamps match a native timeline sample for sample becomes its CSV
+                // reference instead of a second log.
+                LogData csvReference = nativeTimeline.IsNativeTimeline && !reference.IsNativeTimeline ? await Task.Run(() => MatchCsvReference(nativeTimeline, reference)) : null;
+                LogData combined = csvReference ?? await Task.Run(() => LogComparison.Combine(nativeTimeline, reference, 0, 0));
                 if (IsDisposed)
                     return false;
                 ApplyLog(combined, false);
-                secondLog = reference;
+                secondLog = csvReference == null ? reference : null;
                 selectedXAxis[1] = null;
                 primaryShift = secondShift = 0;
                 RefreshAlignment();
                 UpdateStatus();
                 // An attached second log takes the place of any retained CSV reference.
-                retainedCsvReference = null;
+                retainedCsvReference = csvReference == null ? null : reference;
                 RememberSourcePath(1, path);
                 if (!restoringConfiguration)
                     await ApplyRememberedConfigurationAsync();

@@ -21,7 +21,6 @@ namespace AutomotiveLogViewer
             "Hondata FPDL (experimental, compatible layouts)|*.fpdl|" +
             "All files|*.*";
         private readonly LicenseSession license;
-        private readonly Button upgradeButton;
         private Button exportButton;
         private void UpdateTierTitle()
         {
@@ -134,7 +133,6 @@ namespace AutomotiveLogViewer
                 ConfigurationFeedback(license.Notice);
         }
         private readonly string configurationPath;
-        private readonly string[] sourcePaths;
         private ViewerConfiguration rememberedConfiguration;
         private bool restoringConfiguration;
         private bool configurationReady;
@@ -143,66 +141,22 @@ namespace AutomotiveLogViewer
         private bool discardConfigurationOnClose;
         private byte[] lastConfigurationBytes;
         private Task<bool> configurationWrite;
-        private readonly SemaphoreSlim configurationSaveGate;
-        private readonly List<string> restoreNotices;
-        private readonly System.Windows.Forms.Timer configurationTimer;
-        private readonly Button saveConfigurationButton;
-        private readonly Label configurationNotice;
-        private readonly RowStyle configurationNoticeRow;
-        private readonly GraphView[] graphs;
-        private readonly HashSet<int>[] graphChannels;
-        private readonly bool[] graphOverlays;
-        private readonly GroupBox[] graphGroups;
-        private readonly Panel graphHost;
-        private readonly HScrollBar timeScroll;
         private bool updatingScroll;
-        private readonly TableLayoutPanel graphStack;
-        private readonly NumericUpDown graphCount;
-        private readonly CheckedListBox secondChannels;
-        private readonly List<int>[] channelIndices;
-        private readonly GroupBox[] channelBoxes;
-        private readonly Label channelEditorLabel;
         private TableLayoutPanel channelLists;
-        private readonly CheckedListBox channels;
-        private readonly CheckBox overlay;
-        private readonly CheckBox autoY;
-        private readonly Label summary;
-        private readonly Label cursorLabel;
-        private readonly Label status;
-        private readonly DataGridView values;
 
-        private readonly Button openButton;
-        private readonly Button demoButton;
-        private readonly Button referenceButton;
-        private readonly Button removeReferenceButton;
         private LogData log;
         private LogData retainedCsvReference;
         private LogData nativeTimeline;
         private LogData secondLog;
         private double primaryShift;
         private double secondShift;
-        private readonly TableLayoutPanel alignmentPanel;
-        private readonly RowStyle alignmentRow;
-        private readonly NumericUpDown[] alignmentSeconds;
-        private readonly TrackBar[] alignmentSliders;
-        private readonly TrackBar[] logZoomSliders;
-        private readonly Label[] logZoomLabels;
-        private readonly ComboBox[] timeScaleOptions;
 
-        private readonly ComboBox[] xAxisOptions;
-        private readonly string[] selectedXAxis;
-        private readonly LogData[] xAxisSources;
         private bool syncingXAxis;
         private FlowLayoutPanel singleAxisHost;
-        private readonly Button resetLogZoom;
 
-        private readonly double[] comparisonStarts;
-        private readonly double[] comparisonEnds;
         private bool syncingZoom;
         private int navigationSide;
 
-        private readonly System.Windows.Forms.Timer alignmentTimer;
-        private readonly System.Windows.Forms.Timer alignmentKeyTimer;
         private System.Windows.Forms.TrackBar heldAlignmentSlider;
         private Keys heldAlignmentKey;
         private bool applyingAlignment;
@@ -212,27 +166,17 @@ namespace AutomotiveLogViewer
         private bool loading;
         private double[] timeAxis;
         private string timeAxisLabel;
-        private int selectedRow;
         private int activeGraph;
         private bool syncingView;
         private bool syncingColors;
         private Form helpWindow;
         private Form inspectionWindow;
 
-        private readonly List<GraphView> comparisonGraphs;
-        private readonly Button compareButton;
-        private readonly Button overlayButton;
         private TabPage comparisonPage;
         private TableLayoutPanel comparisonLayout;
         private bool comparisonReady;
         private TextBox helpText;
         private DashboardPanel dashboard;
-        private readonly TabControl views;
-        private readonly TabPage dashboardPage;
-        private readonly Button graphsNavigation;
-        private readonly Button dashboardNavigation;
-        private readonly Panel dashboardHost;
-        private readonly Button detachDashboard;
         private Form floatingDashboard;
 
         public MainForm(string initialFile, string initialReference = null, string configurationPath = null)
