@@ -93,14 +93,14 @@ namespace AutomotiveLogViewer
             using (FileStream stream = File.OpenRead(path))
             using (XmlReader reader = XmlReader.Create(stream))
                 configuration = (ViewerConfiguration)Serializer.Deserialize(reader);
-            if (configuration.GraphCount < 1 || configuration.GraphCount > 4) throw new InvalidDataException("The saved graph count must be 1 to 4.");
-            if (configuration.ActiveGraph < 0 || configuration.ActiveGraph >= configuration.GraphCount) throw new InvalidDataException("The saved active graph is outside the graph count.");
-            if (configuration.Sources == null || configuration.Sources.Length != 2 || configuration.Sources.Contains(null)) throw new InvalidDataException("The saved configuration must hold two sources.");
-            if (configuration.Panels == null || configuration.Panels.Length != 4) throw new InvalidDataException("The saved configuration must hold four panels.");
+            if (configuration.GraphCount < 1 || configuration.GraphCount > 4) throw new InvalidOperationException("The saved graph count must be 1 to 4.");
+            if (configuration.ActiveGraph < 0 || configuration.ActiveGraph >= configuration.GraphCount) throw new InvalidOperationException("The saved active graph is outside the graph count.");
+            if (configuration.Sources == null || configuration.Sources.Length != 2 || configuration.Sources.Contains(null)) throw new InvalidOperationException("The saved configuration must hold two sources.");
+            if (configuration.Panels == null || configuration.Panels.Length != 4) throw new InvalidOperationException("The saved configuration must hold four panels.");
             foreach (PanelConfiguration panel in configuration.Panels.Concat(configuration.ComparisonPanels ?? new PanelConfiguration[0]))
             {
-                if (panel == null || panel.Channels == null || panel.Channels.Contains(null)) throw new InvalidDataException("A saved panel has no channel list.");
-                if (panel.Channels.Any(c => c.Name == null || (c.Color >> 24 & 0xFF) != 0xFF)) throw new InvalidDataException("A saved channel has no name or a colour that is not opaque.");
+                if (panel == null || panel.Channels == null || panel.Channels.Contains(null)) throw new InvalidOperationException("A saved panel has no channel list.");
+                if (panel.Channels.Any(c => c.Name == null || (c.Color >> 24 & 0xFF) != 0xFF)) throw new InvalidOperationException("A saved channel has no name or a colour that is not opaque.");
             }
             return configuration;
         }

@@ -27,17 +27,35 @@ namespace AutomotiveLogViewer.Tests
 
         internal Ui() { Directory.CreateDirectory(Folder); }
 
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+        /// <summary>
+        /// Mono's Windows Forms keeps to the first thread that made a window, so every window test
+        /// runs on one STA thread.
+        /// </summary>
+        static readonly Thread UiThread = StartUiThread();
+
+        static Thread StartUiThread()
+        {
+            var thread = new Thread(() => { foreach (Action action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        }
+
         internal static void Run(Action<Ui> body)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                using (var ui = new Ui())
-                    try { body(ui); } catch (Exception ex) { error = ex; }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            thread.Join();
+                Work.Add(() =>
+                {
+                    using (var ui = new Ui())
+                        try { body(ui); } catch (Exception ex) { error = ex; }
+                    done.Set();
+                });
+                done.Wait();
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -105,24 +123,30 @@ namespace AutomotiveLogViewer.Tests
 
         internal GraphView Graph(int index) { return Get<GraphView[]>("graphs")[index]; }
 
-        /// <summary>Answers the next message box with its default button and returns its text.</summary>
-        internal static string AnswerMessageBox(Action show)
+        /// <summary>
+        /// Runs show, which opens a modal window of the given type name, and acts on that window
+        /// once it is open. Returns the window's title and texts as they were when found.
+        /// </summary>
+        internal static string Modal(string typeName, Action show, Action<Form> act)
         {
             string text = null;
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains(typeName) && f.Visible);
                 if (box == null) return;
                 timer.Stop();
                 text = box.Text + ": " + string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text));
-                box.Close();
+                act(box);
             };
             timer.Start();
             show();
             timer.Dispose();
             return text;
         }
+
+        /// <summary>Closes the message box that show opens and returns its title and text.</summary>
+        internal static string AnswerMessageBox(Action show) { return Modal("MessageBox", show, box => box.Close()); }
 
         public void Dispose()
         {
