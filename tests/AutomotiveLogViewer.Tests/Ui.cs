@@ -119,6 +119,20 @@ namespace AutomotiveLogViewer.Tests
             return result is Task<bool> flag ? flag.Result : result;
         }
 
+        /// <summary>Raises a protected event method (OnMouseDown, OnKeyDown...) as the control would.</summary>
+        internal static void Raise(Control control, string method, EventArgs args)
+        {
+            control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { args.GetType() }, null).Invoke(control, new object[] { args });
+            Idle();
+        }
+
+        /// <summary>A mouse event at a fraction of the graph's plot width, mid-height.</summary>
+        internal static void Mouse(GraphView graph, string method, double fraction, int clicks = 1, int delta = 0)
+        {
+            var plot = graph.PlotBounds;
+            Raise(graph, method, new MouseEventArgs(MouseButtons.Left, clicks, plot.Left + (int)(plot.Width * fraction), plot.Top + plot.Height / 2, delta));
+        }
+
         internal string Text(string field) { return Get<Control>(field).Text; }
 
         internal GraphView Graph(int index) { return Get<GraphView[]>("graphs")[index]; }
@@ -133,10 +147,12 @@ namespace AutomotiveLogViewer.Tests
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains(typeName) && f.Visible);
+                Form box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == typeName && f.Visible);
                 if (box == null) return;
                 timer.Stop();
-                text = box.Text + ": " + string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text));
+                // Mono's message box paints its text, so it is read from the form's own fields.
+                text = box.Text + ": " + string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)
+                    .Concat(box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string) && f.DeclaringType != typeof(Control)).Select(f => (string)f.GetValue(box))));
                 act(box);
             };
             timer.Start();
@@ -146,10 +162,11 @@ namespace AutomotiveLogViewer.Tests
         }
 
         /// <summary>Closes the message box that show opens and returns its title and text.</summary>
-        internal static string AnswerMessageBox(Action show) { return Modal("MessageBox", show, box => box.Close()); }
+        internal static string AnswerMessageBox(Action show) { return Modal("MessageBoxForm", show, box => box.Close()); }
 
         public void Dispose()
         {
+            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) open.Dispose();
             if (Form != null && !Form.IsDisposed) Form.Dispose();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
