@@ -84,7 +84,8 @@ namespace AutomotiveLogViewer
         }
 
         /// <summary>
-        /// The sidebar edits the active graph. The SECOND list is shown only with a second log;
+        /// The sidebar edits the active graph. The SECOND list is shown only with a second log's
+        /// columns;
         /// channelIndices maps each list row to its column.
         /// </summary>
         private void RefreshEditor()
@@ -101,7 +102,7 @@ namespace AutomotiveLogViewer
                     box.BeginUpdate();
                     box.Items.Clear();
                     channelIndices[side].Clear();
-                    if (log != null && (side == 0 || secondLog != null))
+                    if (log != null && (side == 0 || log.PrimaryColumnCount > 0))
                         for (int column = 0; column < log.Columns.Count; column++)
                         {
                             if ((log.PrimaryColumnCount > 0 && column >= log.PrimaryColumnCount ? 1 : 0) != side) continue;
@@ -110,8 +111,9 @@ namespace AutomotiveLogViewer
                         }
                     box.EndUpdate();
                 }
-                channelLists.RowStyles[1].SizeType = secondLog != null ? SizeType.Percent : SizeType.Absolute;
-                channelLists.RowStyles[1].Height = secondLog != null ? 100 : 0;
+                bool second = log != null && log.PrimaryColumnCount > 0;
+                channelLists.RowStyles[1].SizeType = second ? SizeType.Percent : SizeType.Absolute;
+                channelLists.RowStyles[1].Height = second ? 100 : 0;
             }
             finally { updating = previous; }
             UpdateGraphGroups();
