@@ -339,13 +339,7 @@ namespace AutomotiveLogViewer
                 // the final loop value.
                 var currentIndex = index;
                 graph.Dock = DockStyle.Fill;
-                graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectInterval(currentIndex, row); }); };
-                graph.ViewChanged += delegate { Schedule(delegate { SynchronizeView(graph); }); };
-                graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomHighlighted(graph, start, end); }); };
-                graph.ZoomOutRequested += delegate { Schedule(delegate { ZoomOutBoth(graph); }); };
-                graph.WheelZoomRequested += delegate(double factor) { Schedule(delegate { ZoomBoth(graph, factor); }); };
-                graph.ResetZoomRequested += delegate { ResetZoom(); };
-                graph.ChannelColorChanged += delegate(int channel, Color color) { Schedule(delegate { AssignGraphColor(currentIndex, channel, color); }); };
+                WireGraph(graph, currentIndex);
                 // Exactly one graph is flagged Active: the one that received focus.
                 graph.Enter += delegate { activeGraph = currentIndex; foreach (var other in graphs) other.Active = other == graph; UpdateGraphGroups(); UpdateSelection(); UpdateExportScopeControl(); };
                 // Only a plain left click activates another graph; clicks with Ctrl, Alt or Shift
@@ -475,6 +469,21 @@ namespace AutomotiveLogViewer
             openButton.FlatAppearance.BorderColor = AppTheme.Accent;
             UpdateNavigation();
             ApplyLicenseTier();
+        }
+
+        /// <summary>
+        /// The handlers every graph shares, main or comparison; comparison graphs count on from
+        /// the four main ones.
+        /// </summary>
+        private void WireGraph(GraphView graph, int currentIndex)
+        {
+            graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectInterval(currentIndex, row); }); };
+            graph.ViewChanged += delegate { Schedule(delegate { SynchronizeView(graph); }); };
+            graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomHighlighted(graph, start, end); }); };
+            graph.ZoomOutRequested += delegate { Schedule(delegate { ZoomOutBoth(graph); }); };
+            graph.WheelZoomRequested += delegate(double factor) { Schedule(delegate { ZoomBoth(graph, factor); }); };
+            graph.ResetZoomRequested += delegate { ResetZoom(); };
+            graph.ChannelColorChanged += delegate(int channel, Color color) { Schedule(delegate { AssignGraphColor(currentIndex, channel, color); }); };
         }
     }
 }

@@ -44,14 +44,7 @@ namespace AutomotiveLogViewer
                 for (int index = 0; index < 8; index++)
                 {
                     var graph = new GraphView { Name = "Comparison" + (index / 2 + 1) + (index % 2 == 0 ? "Primary" : "Second"), Dock = DockStyle.Fill };
-                    int currentIndex = graphs.Length + index;
-                    graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectInterval(currentIndex, row); }); };
-                    graph.ViewChanged += delegate { Schedule(delegate { SynchronizeView(graph); }); };
-                    graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomHighlighted(graph, start, end); }); };
-                    graph.ZoomOutRequested += delegate { Schedule(delegate { ZoomOutBoth(graph); }); };
-                    graph.WheelZoomRequested += delegate(double factor) { Schedule(delegate { ZoomBoth(graph, factor); }); };
-                    graph.ResetZoomRequested += delegate { ResetZoom(); };
-                    graph.ChannelColorChanged += delegate(int channel, Color color) { Schedule(delegate { AssignGraphColor(currentIndex, channel, color); }); };
+                    WireGraph(graph, graphs.Length + index);
                     var frame = new GraphPanelFrame { Text = "Graph " + (index / 2 + 1) + (index % 2 == 0 ? " | PRIMARY" : " | SECOND"), Dock = DockStyle.Fill, Padding = new Padding(4, 17, 4, 4) };
                     frame.Controls.Add(graph);
                     if (index % 2 == 0) comparisonLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
