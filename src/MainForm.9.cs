@@ -34,7 +34,7 @@ namespace AutomotiveLogViewer
         /// </summary>
         private void ShowCsvComparison(bool restore)
         {
-            if (!RequirePaid("Side by side") || log == null || log.ComparisonPairs == null || loading && !applyingAlignment && !restoringConfiguration) return;
+            if (!RequirePaid("Side by side") || log == null || log.ComparisonPairs == null) return;
             if (comparisonPage == null)
             {
                 comparisonPage = new TabPage("Comparison");

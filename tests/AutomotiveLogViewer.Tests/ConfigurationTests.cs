@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AutomotiveLogViewer.Tests
@@ -32,6 +33,13 @@ namespace AutomotiveLogViewer.Tests
                 Assert.True(ui.Graph(0).TryGetManualScale(2, out GraphView.ScaleRange range) && range.Maximum == 2000);
                 Assert.Equal(0.1, ui.Graph(0).ViewStart, 6);
                 Assert.Equal(0.4, ui.Graph(1).ViewEnd, 6);
+
+                ui.Get<CheckBox>("autoY").Checked = true;
+                Ui.Pump(() => ConfigurationStore.Read(ui.ConfigurationPath).AutoY);
+                ui.Get<NumericUpDown>("graphCount").Value = 1;
+                ui.Form.Close();
+                Ui.Pump(() => ui.Form.IsDisposed);
+                Assert.Equal(1, ConfigurationStore.Read(ui.ConfigurationPath).GraphCount);
             });
         }
 
