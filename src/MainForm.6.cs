@@ -39,8 +39,9 @@ public sealed partial class MainForm : Form
         {
             for (int panel = 0; panel < 4; panel++)
             {
-                bool panelUsesLog = configuration.Sources.Any(s => !string.IsNullOrEmpty(s.Path)) ||
-                    configuration.Panels.Any(p => p.Channels.Length > 0);
+                // The remembered selection replaces the defaults only on a panel that remembers
+                // selected channels of this log.
+                bool panelUsesLog = configuration.Panels[panel].Channels.Any(c => c.Selected && log.Columns.Any(column => column.Name == c.Name));
                 if (panelUsesLog) graphChannels[panel].Clear();
                 graphOverlays[panel] = configuration.Panels[panel].Overlay;
                 foreach (ChannelConfiguration channel in configuration.Panels[panel].Channels)

@@ -63,6 +63,19 @@ namespace AutomotiveLogViewer.Tests
             });
         }
 
+        [Fact]
+        public void RememberedChannelsApplyOnlyToALogThatHasThem()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Start(ui.File("pull.csv", Logs.Small));
+                ui.Find<Button>("SaveConfiguration").PerformClick();
+                Ui.Pump(() => File.Exists(ui.ConfigurationPath));
+                ui.Start(ui.File("other.csv", "Time (s),Boost,Lambda,Speed,Gear,Oil\n0,1,2,3,4,5\n1,2,3,4,5,6\n"));
+                Assert.Equal(new[] { 1, 2, 3, 4 }, ui.Get<System.Collections.Generic.HashSet<int>[]>("graphChannels")[0].OrderBy(c => c));
+            });
+        }
+
         [Theory]
         [InlineData("/logs/pull.csv", true)]
         [InlineData("/logs/PULL.KDLG", true)]
