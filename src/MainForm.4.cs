@@ -100,6 +100,7 @@ namespace AutomotiveLogViewer {
             compareButton.Enabled = license.IsLicensed && log.ReferenceFileName != null;
             overlayButton.Enabled = license.IsLicensed;
             UpdateComparison();
+            UpdateDashboard();
             foreach (KeyValuePair<GraphView, Dictionary<string, GraphView.ScaleRange>> graph in nativeScales)
                 foreach (KeyValuePair<string, GraphView.ScaleRange> scale in graph.Value) {
                     int column = log.Columns.FindIndex(c => c.Name == scale.Key);

@@ -293,7 +293,6 @@ namespace AutomotiveLogViewer
         /// </summary>
         private void UpdateZoomControls()
         {
-            if (logZoomSliders[1] == null) return;
             bool comparing = comparisonReady && log != null && log.ComparisonPairs != null;
             syncingZoom = true;
             try

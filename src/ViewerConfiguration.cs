@@ -68,10 +68,8 @@ namespace AutomotiveLogViewer
         /// </summary>
         internal static bool ValidSourcePath(string fullPath)
         {
-            if (string.IsNullOrWhiteSpace(fullPath) || !Path.IsPathRooted(fullPath)) return false;
+            if (!Path.IsPathRooted(fullPath) || Path.GetFullPath(fullPath) != fullPath) return false;
             if (fullPath.StartsWith(@"\\", StringComparison.Ordinal) || fullPath.StartsWith("//", StringComparison.Ordinal)) return false;
-            try { if (Path.GetFullPath(fullPath) != fullPath) return false; }
-            catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException) { return false; }
             return SourceExtensions.Contains(Path.GetExtension(fullPath), StringComparer.OrdinalIgnoreCase);
         }
 

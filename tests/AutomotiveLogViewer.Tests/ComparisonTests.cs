@@ -127,7 +127,7 @@ namespace AutomotiveLogViewer.Tests
         }
 
         [Fact]
-        public void CsvReferenceJoinsANativeTimelineAndIsRemoved()
+        public void CsvReferenceJoinsANativeTimeline()
         {
             Ui.Run(ui =>
             {
@@ -139,10 +139,6 @@ namespace AutomotiveLogViewer.Tests
                 Assert.Contains("CSV reference: RPM", ui.Get<LogData>("log").Columns.Select(c => c.Name));
                 Assert.Contains("RAW offset 302 - possible TC.Press (byte 0-255) - UNVERIFIED", ui.Find<CheckedListBox>("PrimaryChannels").Items.Cast<string>().Select(s => s.Substring("KTuner | ".Length)));
                 Assert.Null(ui.Get<LogData>("secondLog"));
-                ui.Find<Button>("RemoveCsvReference").PerformClick();
-                Assert.Equal("run.kdlg | 5 timestamps | 0 named candidates | RAW traces unverified", ui.Text("summary"));
-                Assert.Equal("Second log removed. Primary log remains open; neither input file was changed.", ui.Text("status"));
-                Assert.Null(ui.Get<LogData>("retainedCsvReference"));
             });
         }
 
@@ -153,11 +149,14 @@ namespace AutomotiveLogViewer.Tests
             {
                 ui.Start(ui.File("a.csv", Logs.Small), ui.File("b.csv", Logs.Small), ui.Paid());
                 ui.Find<Button>("CompareCsv").PerformClick();
+                ui.Find<Button>("OpenDashboard").PerformClick();
                 ui.Find<Button>("RemoveCsvReference").PerformClick();
+                Assert.Equal(new[] { "RPM", "MAP(mBar)", "TPS", "AF", "ECT" }, ui.Get<DashboardPanel>("dashboard").SelectedNames);
                 Assert.StartsWith("a.csv  |  7 samples  |  6 numeric channels", ui.Text("summary"));
                 Assert.DoesNotContain(ui.Get<TabPage>("comparisonPage"), ui.Get<TabControl>("views").TabPages.Cast<TabPage>());
-                Assert.Equal(0, ui.Get<TabControl>("views").SelectedIndex);
+                Assert.Same(ui.Get<TabPage>("dashboardPage"), ui.Get<TabControl>("views").SelectedTab);
                 Assert.Empty(ui.Find<CheckedListBox>("SecondChannels").Items);
+                Assert.Equal("Second log removed. Primary log remains open; neither input file was changed.", ui.Text("status"));
             });
         }
 

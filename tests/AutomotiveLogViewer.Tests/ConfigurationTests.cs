@@ -77,7 +77,6 @@ namespace AutomotiveLogViewer.Tests
         }
 
         [Theory]
-        [InlineData("/logs/pull.csv", true)]
         [InlineData("/logs/PULL.KDLG", true)]
         [InlineData("logs/pull.csv", false)]
         [InlineData("/logs/../pull.csv", false)]

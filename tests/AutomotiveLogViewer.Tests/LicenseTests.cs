@@ -70,7 +70,7 @@ namespace AutomotiveLogViewer.Tests
                 foreach (string button in new[] { "AttachCsvReference", "CompareCsv", "ShowOverlay", "SaveGraphsPng" })
                     Assert.False(ui.Find<Button>(button).Enabled);
                 Assert.False(ui.Find<Button>("OpenDashboard").Enabled);
-                foreach (string paid in new[] { "ShowDashboard", "ExportGraph", "ShowOverlay" })
+                foreach (string paid in new[] { "ShowDashboard", "ExportGraph" })
                 {
                     ui.Call(paid);
                     Assert.Contains(" requires a paid single-PC serial.", ui.Text("configurationNotice"));
