@@ -341,7 +341,7 @@ namespace AutomotiveLogViewer
                 graph.Dock = DockStyle.Fill;
                 WireGraph(graph, currentIndex);
                 // Exactly one graph is flagged Active: the one that received focus.
-                graph.Enter += delegate { activeGraph = currentIndex; foreach (var other in graphs) other.Active = other == graph; UpdateGraphGroups(); UpdateSelection(); UpdateExportScopeControl(); };
+                graph.Enter += delegate { if (activeGraph != currentIndex) { activeGraph = currentIndex; RefreshEditor(); } foreach (var other in graphs) other.Active = other == graph; UpdateGraphGroups(); UpdateSelection(); UpdateExportScopeControl(); };
                 // Only a plain left click activates another graph; clicks with Ctrl, Alt or Shift
                 // leave the active graph unchanged.
                 graph.MouseDown += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left && (Control.ModifierKeys & (Keys.Control | Keys.Alt)) == Keys.None && (Control.ModifierKeys & Keys.Shift) == Keys.None && activeGraph != currentIndex) SelectGraph(currentIndex); };

@@ -117,6 +117,7 @@ namespace AutomotiveLogViewer
             }
             finally { updating = previous; }
             UpdateGraphGroups();
+            UpdateSelection();
         }
 
         /// <summary>

@@ -77,6 +77,8 @@ namespace AutomotiveLogViewer.Tests
                 ui.Get<NumericUpDown>("graphCount").Value = 2;
                 Assert.True(ui.Get<GroupBox[]>("graphGroups")[1].Visible);
                 Assert.False(ui.Get<GroupBox[]>("graphGroups")[2].Visible);
+                // A real click selects the graph before its MouseDown runs.
+                ui.Graph(1).Select();
                 Ui.Mouse(ui.Graph(1), "OnMouseDown", 0.5);
                 Assert.Equal("Edit channels for: Graph 2", ui.Text("channelEditorLabel"));
                 Assert.Equal("Graph 2  /  EDITING CHANNELS", ui.Get<GroupBox[]>("graphGroups")[1].Text);
@@ -107,13 +109,15 @@ namespace AutomotiveLogViewer.Tests
         {
             Ui.Run(ui =>
             {
-                ui.Start(ui.File("pull.csv", Logs.Small));
+                ui.Start();
+                ui.Call("LoadFile", ui.File("pull.csv", Logs.Small), null);
                 ui.Get<NumericUpDown>("graphCount").Value = 2;
                 Ui.Idle();
                 Ui.Mouse(ui.Graph(0), "OnMouseMove", 0.5);
                 Assert.Equal(3, ui.Graph(1).CursorIndex);
                 Assert.False(ui.Graph(1).IsCursorPinned);
                 Assert.Equal("Sample 3  |  X = 0.30", ui.Text("cursorLabel"));
+                Assert.Equal("4000", ui.Get<DataGridView>("values").Rows[0].Cells[1].Value);
                 Ui.Mouse(ui.Graph(0), "OnMouseDown", 0.0);
                 Ui.Mouse(ui.Graph(0), "OnMouseMove", 0.67);
                 Ui.Mouse(ui.Graph(0), "OnMouseUp", 0.67);
