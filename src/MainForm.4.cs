@@ -90,7 +90,7 @@ namespace AutomotiveLogViewer {
                 graphs[g].SetChannels(graphChannels[g].OrderBy(c => c), graphOverlays[g]);
             }
             // All graphs are linked, so the same range and cursor go to every one.
-            if (preserveNativeSelection) foreach (GraphView graph in graphs) {
+            if (preserveNativeSelection) foreach (GraphView graph in AllGraphs) {
                 graph.SetVisibleRange(viewStart, viewEnd);
                 graph.SetCursorSample(oldRow, manualCursor);
             }

@@ -248,9 +248,12 @@ namespace AutomotiveLogViewer.Tests
                 Assert.Equal(10, ui.Graph(0).ViewEnd - ui.Graph(0).ViewStart, 6);
                 Assert.Equal(6.0, Math.Exp(slider.Value * Math.Log(500) / MainForm.ZoomSliderMaximum), 2);
 
+                // The Free tier's hidden graphs hold no log when a placed cursor is carried over.
+                Ui.Mouse(ui.Graph(0), "OnMouseMove", 0.5);
                 ui.Find<NumericUpDown>("PrimaryShiftSeconds").Value = 1.5M;
                 Ui.Pump(() => ui.Graph(0).FullStart == 1.5);
                 Assert.StartsWith("Primary log time shifted by 1.50 s.", ui.Text("status"));
+                Assert.Equal(1.5M, ui.Find<NumericUpDown>("PrimaryShiftSeconds").Value);
                 ui.Find<Button>("ResetAlignment").PerformClick();
                 Ui.Pump(() => ui.Graph(0).FullStart == 0);
                 Assert.Equal(0, ui.Find<TrackBar>("PrimaryShiftSlider").Value);
