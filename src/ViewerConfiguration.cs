@@ -83,7 +83,7 @@ namespace AutomotiveLogViewer
         }
 
         /// <summary>
-        /// Rejects, with InvalidDataException, values the form would throw on when it assigns them.
+        /// Rejects, with InvalidOperationException, values the form would throw on when it assigns them.
         /// </summary>
         internal static ViewerConfiguration Read(string path)
         {
