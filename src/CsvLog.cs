@@ -233,7 +233,8 @@ namespace AutomotiveLogViewer
         {
             // If no candidate yields a header, comma is returned and Parse then reports that no
             // header was found. On equal width, the earlier candidate (comma, tab, semicolon)
-            // wins.
+            // wins. Decimal commas in a candidate's samples show that comma is not the delimiter,
+            // so that candidate beats comma whatever the width.
             char best = ','; int score = -1;
             foreach (char c in new[] { ',', '\t', ';' })
             {
@@ -251,7 +252,8 @@ namespace AutomotiveLogViewer
                 int header = FindHeader(records, c);
                 if (header < 0) continue;
                 int s = records[header].Length;
-                if (s > score) { score = s; best = c; }
+                bool decimalComma = records.Skip(header + 1).Take(5).Any(r => r.Any(v => v.Contains(',') && IsValue(v, c)));
+                if (s > score || (decimalComma && best == ',')) { score = s; best = c; }
             }
             return best;
         }

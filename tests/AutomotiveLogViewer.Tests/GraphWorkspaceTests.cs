@@ -27,6 +27,10 @@ namespace AutomotiveLogViewer.Tests
                     Assert.StartsWith("run.tsv", ui.Text("summary"));
                     Assert.Equal("Import failed. Previous log is unchanged.", ui.Text("status"));
                 }
+                // Decimal commas make each sample look like more comma fields than the header has.
+                ui.Call("LoadFile", ui.File("eu.csv", "Time (s);RPM;MAP (bar);AFR;Lambda\n0,0;900;0,30;14,7;1,00\n0,1;1200;0,40;14,4;0,98\n"), null);
+                Assert.Equal("eu.csv  |  2 samples  |  5 numeric channels  |  Semicolon separated", ui.Text("summary"));
+                Assert.Equal(0.98, ui.Get<LogData>("log").Columns[4].Values[1]);
             });
         }
 
