@@ -54,7 +54,7 @@ namespace AutomotiveLogViewer {
       if(found >= 0) return Values[index];
       found = ~found; double time = SampleTimes[index];
       if(time < SampleTimes[SourceSamples[0]] || time > SampleTimes[SourceSamples[SourceSamples.Length - 1]]) return double.NaN;
-      int before = SourceSamples[found - 1], after = SourceSamples[found];
+      int before = SourceSamples[found - 1], after = SourceSamples[Math.Min(found, SourceSamples.Length - 1)];
       return Values[time - SampleTimes[before] <= SampleTimes[after] - time ? before : after];
     }
   }

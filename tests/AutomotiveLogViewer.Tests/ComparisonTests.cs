@@ -107,12 +107,18 @@ namespace AutomotiveLogViewer.Tests
         {
             Ui.Run(ui =>
             {
-                ui.Start(ui.File("a.csv", Logs.WithPeak(4)), ui.File("b.csv", Logs.WithPeak(5)), ui.Paid());
+                // The second log repeats the last time, so the pinned end maps back to a row that the
+                // primary log does not hold, and its channels read their last sample there.
+                ui.Start(ui.File("a.csv", Logs.WithPeak(4)), ui.File("b.csv", Logs.WithPeak(5) + "10.0,1000,21.0\n10.0,1000,22.0\n"), ui.Paid());
+                Ui.Mouse(ui.Graph(0), "OnMouseDown", 0.99);
+                Ui.Mouse(ui.Graph(0), "OnMouseUp", 1.0);
                 ui.Find<TrackBar>("SecondShiftSlider").Value = 1;
                 Ui.Pump(() => ui.Text("status").StartsWith("Alignment: primary 0.00 s / second 0.01 s"));
                 Assert.Equal(10.01, ui.Get<LogData>("log").Columns[0].Maximum, 6);
                 ui.Find<Button>("ResetAlignment").PerformClick();
                 Ui.Pump(() => ui.Text("status").StartsWith("Alignment: primary 0.00 s / second 0.00 s"));
+                Assert.Equal("PINNED 101  |  X = 10.00", ui.Text("cursorLabel"));
+                Assert.Equal("22", ui.Get<DataGridView>("values").Rows[0].Cells[1].Value);
 
                 ui.Find<Button>("AutoAlignPeaks").PerformClick();
                 Ui.Pump(() => ui.Text("status").StartsWith("Alignment: primary 0.00 s / second -1.00 s"));
