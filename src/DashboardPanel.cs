@@ -209,7 +209,7 @@ namespace AutomotiveLogViewer {
         TextFormatFlags.VerticalCenter);
     }
     protected override void Dispose(bool disposing) {
-      if (disposing) valueFont.Dispose(); base.Dispose(disposing);
+      if (disposing) { valueFont.Dispose(); Font.Dispose(); } base.Dispose(disposing);
     }
   }
 }
