@@ -33,13 +33,13 @@ namespace AutomotiveLogViewer
             // handling depends on it.
             char delim = DetectDelimiter(text);
             var records = ReadRecords(text, delim);
-            int hi = FindHeader(records, delim);
-            if (hi < 0) throw new InvalidDataException("No column header followed by numeric samples was found. Export a CSV with a header row and at least one numeric data row.");
-            string[] header = records[hi];
+            int headerIndex = FindHeader(records, delim);
+            if (headerIndex < 0) throw new InvalidDataException("No column header followed by numeric samples was found. Export a CSV with a header row and at least one numeric data row.");
+            string[] header = records[headerIndex];
             var data = new List<string[]>();
             var warnings = new List<string>();
             int skippedMetadata = 0;
-            for (int r = hi + 1; r < records.Count; r++)
+            for (int r = headerIndex + 1; r < records.Count; r++)
             {
                 if (records[r].All(string.IsNullOrWhiteSpace)) continue;
                 // Rows with no numeric cell are skipped only until the first sample, where unit
@@ -53,7 +53,7 @@ namespace AutomotiveLogViewer
                 data.Add(records[r]);
             }
             if (data.Count == 0) throw new InvalidDataException("The header has no data samples.");
-            if (hi > 0) warnings.Add("Skipped " + hi + " metadata record(s) before the header.");
+            if (headerIndex > 0) warnings.Add("Skipped " + headerIndex + " metadata record(s) before the header.");
             if (skippedMetadata > 0) warnings.Add("Skipped " + skippedMetadata + " unit/description record(s) before the samples.");
 
             var columns = new List<LogColumn>();
@@ -119,8 +119,8 @@ namespace AutomotiveLogViewer
             if (invalidCells > 0) warnings.Add(invalidCells + " nonnumeric/nonfinite cell(s) in numeric channels are shown as gaps, not zero.");
             // This counts every NaN in the kept columns, including the bad cells already in
             // invalidCells. The difference is the blank cells: 5 NaN with 2 bad gives 3 empty.
-            int numericCells = columns.Sum(c => c.Values.Count(double.IsNaN));
-            if (numericCells > invalidCells) warnings.Add((numericCells - invalidCells) + " empty cell(s) in numeric channels are shown as gaps.");
+            int gapCells = columns.Sum(c => c.Values.Count(double.IsNaN));
+            if (gapCells > invalidCells) warnings.Add((gapCells - invalidCells) + " empty cell(s) in numeric channels are shown as gaps.");
 
             var result = new LogData { FileName = fileName, Columns = columns, Warnings = warnings, RowCount = data.Count, SuggestedTimeColumn = -1, Delimiter = delim };
             // Time channels with the finest unit first; the first complete, increasing one becomes the X axis.
@@ -251,9 +251,9 @@ namespace AutomotiveLogViewer
                 catch (InvalidDataException) { continue; }
                 int header = FindHeader(records, c);
                 if (header < 0) continue;
-                int s = records[header].Length;
+                int width = records[header].Length;
                 bool decimalComma = records.Skip(header + 1).Take(5).Any(r => r.Any(v => v.Contains(',') && IsValue(v, c)));
-                if (s > score || (decimalComma && best == ',')) { score = s; best = c; }
+                if (width > score || (decimalComma && best == ',')) { score = width; best = c; }
             }
             return best;
         }

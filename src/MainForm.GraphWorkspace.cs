@@ -144,7 +144,7 @@ namespace AutomotiveLogViewer
         /// Index 0-3 is a main graph, 4 and up a comparison graph. Every graph in use shows the
         /// source graph's sample, pinned or preview as there.
         /// </summary>
-        private void SelectInterval(int index, int row)
+        private void SelectSample(int index, int row)
         {
             if (log == null) return;
             GraphView source = index < graphs.Length ? graphs[index] : comparisonGraphs[index - graphs.Length];

@@ -83,7 +83,7 @@ private async Task RestoreConfigurationCoreAsync(string initialFile, string init
     try {
         if (configurationPath != null) {
             try {
-                rememberedConfiguration = await Task.Run<ViewerConfiguration>(SoleComparisonAlignment);
+                rememberedConfiguration = await Task.Run<ViewerConfiguration>(ReadRememberedConfiguration);
             }
             catch (Exception c) {
                 // Only exceptions that ConfigurationException accepts become notices; anything

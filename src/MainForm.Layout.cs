@@ -224,9 +224,9 @@ namespace AutomotiveLogViewer
             // switched by the navigation buttons.
             views.ItemSize = new Size(1, 1);
             views.Padding = Point.Empty;
-            var cursorPage = new TabPage("Graphs");
-            cursorPage.Controls.Add(split);
-            views.TabPages.Add(cursorPage);
+            var graphsPage = new TabPage("Graphs");
+            graphsPage.Controls.Add(split);
+            views.TabPages.Add(graphsPage);
             views.TabPages.Add(dashboardPage);
             dashboardPage.Controls.Add(dashboardHost);
             var detach = detachDashboard;
@@ -477,7 +477,7 @@ namespace AutomotiveLogViewer
         /// </summary>
         private void WireGraph(GraphView graph, int currentIndex)
         {
-            graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectInterval(currentIndex, row); }); };
+            graph.SampleChanged += delegate(int row) { Schedule(delegate { SelectSample(currentIndex, row); }); };
             graph.ViewChanged += delegate { Schedule(delegate { SynchronizeView(graph); }); };
             graph.HighlightZoom += delegate(double start, double end) { Schedule(delegate { ZoomHighlighted(graph, start, end); }); };
             graph.ZoomOutRequested += delegate { Schedule(delegate { ZoomOutBoth(graph); }); };

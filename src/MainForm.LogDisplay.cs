@@ -272,7 +272,7 @@ namespace AutomotiveLogViewer {
             }
         }
         void ExportError(Exception ex) { MessageBox.Show(this, ex.Message, "Cannot save graph", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-        ViewerConfiguration SoleComparisonAlignment() {
+        ViewerConfiguration ReadRememberedConfiguration() {
             if (!System.IO.File.Exists(configurationPath)) return null;
             return ConfigurationStore.Read(configurationPath);
         }

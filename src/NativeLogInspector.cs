@@ -242,24 +242,24 @@ namespace AutomotiveLogViewer
                     columns.Add(new LogColumn { Name = "Native candidate: " + namedCodes[field] + " [single-log validated]", Values = values, Minimum = smallest, Maximum = largest });
                 }
                 double[] mafHz = new double[rows];
-                double mafSmallest = double.PositiveInfinity, mafLargest = double.NegativeInfinity;
+                double minimum = double.PositiveInfinity, maximum = double.NegativeInfinity;
                 for (int row = 0; row < rows; row++)
                 {
                     // Raw 141 gives 0 Hz, 142 gives 50 Hz, and 140 wraps to 255 * 50 = 12750 Hz.
                     mafHz[row] = row < 630 ? (bytes[14 + row * 661 + 281] - 141 + 256) % 256 * 50.0 : double.NaN;
-                    if (!double.IsNaN(mafHz[row])) { mafSmallest = Math.Min(mafSmallest, mafHz[row]); mafLargest = Math.Max(mafLargest, mafHz[row]); }
+                    if (!double.IsNaN(mafHz[row])) { minimum = Math.Min(minimum, mafHz[row]); maximum = Math.Max(maximum, mafHz[row]); }
                 }
-                columns.Add(new LogColumn { Name = "Native candidate: MAF frequency (Hz) [single-log validated]", Values = mafHz, Minimum = mafSmallest, Maximum = mafLargest });
+                columns.Add(new LogColumn { Name = "Native candidate: MAF frequency (Hz) [single-log validated]", Values = mafHz, Minimum = minimum, Maximum = maximum });
                 double[] turbo = new double[rows];
                 // The shared min/max variables must be reset before each channel, or one channel's
                 // range leaks into the next.
-                mafSmallest = double.PositiveInfinity; mafLargest = double.NegativeInfinity;
+                minimum = double.PositiveInfinity; maximum = double.NegativeInfinity;
                 for (int row = 0; row < rows; row++)
                 {
                     turbo[row] = row < 630 ? DecodeApproximateTurboPressure(bytes[14 + row * 661 + 302], bytes[14 + row * 661 + 303]) : double.NaN;
-                    if (!double.IsNaN(turbo[row])) { mafSmallest = Math.Min(mafSmallest, turbo[row]); mafLargest = Math.Max(mafLargest, turbo[row]); }
+                    if (!double.IsNaN(turbo[row])) { minimum = Math.Min(minimum, turbo[row]); maximum = Math.Max(maximum, turbo[row]); }
                 }
-                columns.Add(new LogColumn { Name = TurboPressurePrefix + "[single-log only]", Values = turbo, Minimum = mafSmallest, Maximum = mafLargest });
+                columns.Add(new LogColumn { Name = TurboPressurePrefix + "[single-log only]", Values = turbo, Minimum = minimum, Maximum = maximum });
                 // Candidate decodes. TPS keeps its finer native resolution; knock
                 // control remains an approximation calibrated from only three
                 // distinct reference values.
@@ -269,18 +269,18 @@ namespace AutomotiveLogViewer
                 for (int field = 0; field < approximateOffsets.Length; field++)
                 {
                     double[] approximate = new double[rows];
-                    mafSmallest = double.PositiveInfinity; mafLargest = double.NegativeInfinity;
+                    minimum = double.PositiveInfinity; maximum = double.NegativeInfinity;
                     for (int row = 0; row < rows; row++)
                     {
                         int start = 14 + row * 661;
                         approximate[row] = row >= 630 ? double.NaN : field == 0 ? DecodeTps(bytes[start + approximateOffsets[field]], bytes[start + approximateOffsets[field] + 1]) : DecodeApproximateKnockControl(bytes[start + approximateOffsets[field]]);
-                        if (!double.IsNaN(approximate[row])) { mafSmallest = Math.Min(mafSmallest, approximate[row]); mafLargest = Math.Max(mafLargest, approximate[row]); }
+                        if (!double.IsNaN(approximate[row])) { minimum = Math.Min(minimum, approximate[row]); maximum = Math.Max(maximum, approximate[row]); }
                     }
-                    columns.Add(new LogColumn { Name = (field == 0 ? TpsPrefix : KnockControlPrefix) + "[single-log only]", Values = approximate, Minimum = mafSmallest, Maximum = mafLargest });
+                    columns.Add(new LogColumn { Name = (field == 0 ? TpsPrefix : KnockControlPrefix) + "[single-log only]", Values = approximate, Minimum = minimum, Maximum = maximum });
                 }
                 AddFixedPointCandidates(columns, bytes, rows);
                 double[] targetCandidate = new double[rows];
-                mafSmallest = double.PositiveInfinity; mafLargest = double.NegativeInfinity;
+                minimum = double.PositiveInfinity; maximum = double.NegativeInfinity;
                 for (int row = 0; row < rows; row++)
                 {
                     // Only row 630 is blanked here, not every row from 630 on.
@@ -289,9 +289,9 @@ namespace AutomotiveLogViewer
                     // The word is at most 65535, which fits ushort and scales to about 110.45.
                     ushort raw = (ushort)(DecodeRecordByte(bytes[start + 304], 304) * 256 + DecodeRecordByte(bytes[start + 305], 305));
                     targetCandidate[row] = DecodeTurboTargetCandidate(raw);
-                    mafSmallest = Math.Min(mafSmallest, targetCandidate[row]); mafLargest = Math.Max(mafLargest, targetCandidate[row]);
+                    minimum = Math.Min(minimum, targetCandidate[row]); maximum = Math.Max(maximum, targetCandidate[row]);
                 }
-                columns.Add(new LogColumn { Name = "Native candidate: TC.Target (CSV-calibrated candidate) [single-log only]", Values = targetCandidate, Minimum = mafSmallest, Maximum = mafLargest });
+                columns.Add(new LogColumn { Name = "Native candidate: TC.Target (CSV-calibrated candidate) [single-log only]", Values = targetCandidate, Minimum = minimum, Maximum = maximum });
             }
             // The body runs only when the fingerprint does not match, so RAW traces and named
             // candidates never appear together.
