@@ -743,7 +743,7 @@ namespace AutomotiveLogViewer
                 };
                 SizeF boxSize = new SizeF(
                     Math.Min(plot.Width, (float)Math.Ceiling(size.Width) + 10),
-                    (float)Math.Min(plot.Height, Font.Height + 8));
+                    Math.Min(plot.Height, Font.Height + 8));
                 label.Bounds = PositionSampleLabel(label.Anchor, boxSize, labels);
                 labels.Add(label);
             }
@@ -770,9 +770,8 @@ namespace AutomotiveLogViewer
                     foreach (int direction in new[] { 1, -1 })
                         foreach (float column in columnCandidates)
                         {
-                            float x = column;
                             float candidateY = Math.Max(plot.Top, Math.Min(y + direction * step * stackStep, plot.Bottom - size.Height));
-                            var candidate = new RectangleF(x, candidateY, size.Width, size.Height);
+                            var candidate = new RectangleF(column, candidateY, size.Width, size.Height);
                             var padded = candidate; padded.Inflate(2, 2);
                             if (!placed.Any(other => other.Bounds.IntersectsWith(padded))) return candidate;
                         }

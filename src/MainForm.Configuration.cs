@@ -9,7 +9,7 @@ namespace AutomotiveLogViewer;
 
 public sealed partial class MainForm : Form
 {
-    private async System.Threading.Tasks.Task ApplyRememberedConfigurationAsync()
+    private async Task ApplyRememberedConfigurationAsync()
     {
         ViewerConfiguration configuration = FreeConfiguration(rememberedConfiguration);
         if (configuration == null || log == null || IsDisposed) return;
@@ -21,7 +21,7 @@ public sealed partial class MainForm : Form
         if (nativeTimeline.SuggestedTimeColumn < 0) primary = 0;
         if (primary != 0 || second != 0)
         {
-            LogData shifted = await System.Threading.Tasks.Task.Run(() => secondLog != null ? LogComparison.Combine(nativeTimeline, secondLog, primary, second) : ShiftSingleLog(nativeTimeline, primary));
+            LogData shifted = await Task.Run(() => secondLog != null ? LogComparison.Combine(nativeTimeline, secondLog, primary, second) : ShiftSingleLog(nativeTimeline, primary));
             // The form can close while the shifted log is built off the UI thread.
             if (IsDisposed) return;
             ApplyLog(shifted, false);
@@ -129,7 +129,7 @@ public sealed partial class MainForm : Form
         if (!restoringConfiguration && restoreNotices.Count > 0) ConfigurationFeedback(string.Concat(string.Join(" | ", restoreNotices), " Click this notice for details."));
     }
 
-    private async System.Threading.Tasks.Task<bool> SaveConfigurationAsync(bool explicitSave)
+    private async Task<bool> SaveConfigurationAsync(bool explicitSave)
     {
         if (configurationPath == null) return false;
         if (!configurationReady || restoringConfiguration || loading)

@@ -39,7 +39,7 @@ namespace AutomotiveLogViewer
                 try
                 {
                     // The report is built off the UI thread; the window is created back on it.
-                    string report = await System.Threading.Tasks.Task.Run(() => NativeLogInspector.Inspect(dialog.FileName));
+                    string report = await Task.Run(() => NativeLogInspector.Inspect(dialog.FileName));
                     if (IsDisposed)
                         return;
                     // Only one inspection window is kept; any previous one is closed first.
@@ -54,7 +54,7 @@ namespace AutomotiveLogViewer
             }
         }
 
-        private async System.Threading.Tasks.Task<Boolean> LoadFile(string path, LogData demo = null)
+        private async Task<bool> LoadFile(string path, LogData demo = null)
         {
             if (loading)
                 return false;
@@ -87,7 +87,7 @@ namespace AutomotiveLogViewer
                 if (secondLog != null)
                 {
                     LogData primary = data;
-                    data = await System.Threading.Tasks.Task.Run(() => LogComparison.Combine(primary, secondLog, 0, 0));
+                    data = await Task.Run(() => LogComparison.Combine(primary, secondLog, 0, 0));
                     if (IsDisposed)
                         return false;
                 }
@@ -95,7 +95,7 @@ namespace AutomotiveLogViewer
                 {
                     LogData timeline = data;
                     LogData reference = retainedCsvReference;
-                    data = await System.Threading.Tasks.Task.Run(() => NativeLogInspector.WithCsvReference(timeline, reference));
+                    data = await Task.Run(() => NativeLogInspector.WithCsvReference(timeline, reference));
                     if (IsDisposed)
                         return false;
                 }
@@ -157,7 +157,7 @@ namespace AutomotiveLogViewer
             }
         }
 
-        private async System.Threading.Tasks.Task<Boolean> AttachSecondLog(string path)
+        private async Task<bool> AttachSecondLog(string path)
         {
             // The paid check is repeated here so that calls not coming through the click handler
             // are also gated.

@@ -229,8 +229,7 @@ namespace AutomotiveLogViewer
             views.TabPages.Add(graphsPage);
             views.TabPages.Add(dashboardPage);
             dashboardPage.Controls.Add(dashboardHost);
-            var detach = detachDashboard;
-            detach.Click += delegate { if (floatingDashboard == null) DetachDashboard(); else DockDashboard(true); };
+            detachDashboard.Click += delegate { if (floatingDashboard == null) DetachDashboard(); else DockDashboard(true); };
             // Any route onto the dashboard page, not only the button, runs ShowDashboard.
             views.SelectedIndexChanged += delegate { if (views.SelectedTab == dashboardPage) ShowDashboard(); UpdateNavigation(); UpdateZoomControls(); };
             var bottom = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
@@ -311,10 +310,9 @@ namespace AutomotiveLogViewer
                 channelLists.Controls.Add(frame, 0, index);
             }
             inner.Controls.Add(channelLists, 0, 4);
-            var xHost = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
-            singleAxisHost = xHost;
-            xHost.Controls.Add(new Label { Text = "Primary X axis", AutoSize = true, Padding = new Padding(0, 5, 0, 0) });
-            inner.Controls.Add(xHost, 0, 5);
+            singleAxisHost = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+            singleAxisHost.Controls.Add(new Label { Text = "Primary X axis", AutoSize = true, Padding = new Padding(0, 5, 0, 0) });
+            inner.Controls.Add(singleAxisHost, 0, 5);
             cursorLabel.Text = "CURSOR  /  click to pin values";
             cursorLabel.Dock = DockStyle.Fill;
             inner.Controls.Add(cursorLabel, 0, 6);
@@ -362,12 +360,11 @@ namespace AutomotiveLogViewer
             timeScroll.AccessibleName = "Visible time interval";
             timeScroll.Dock = DockStyle.Fill;
             timeScroll.Enabled = false;
-            var scroll = timeScroll;
-            scroll.ValueChanged += delegate
+            timeScroll.ValueChanged += delegate
             {
                 // Ignores value changes made by code while updatingScroll is set, and any before a
                 // log is loaded or while the bar is disabled.
-                if (updatingScroll || log == null || !scroll.Enabled) return;
+                if (updatingScroll || log == null || !timeScroll.Enabled) return;
                 if (comparisonReady && log.ComparisonPairs != null)
                 {
                     // comparisonGraphs holds pairs: even entries belong to the first log, odd
@@ -382,10 +379,10 @@ namespace AutomotiveLogViewer
                     var scrollRange = scrollMaximum - scrollMinimum - (visibleEndBase - visibleStartBase);
                     // The largest value the user can reach is Maximum - LargeChange + 1, so Value
                     // / scrollSpace runs from 0 to 1.
-                    var scrollSpace = scroll.Maximum - scroll.LargeChange + 1;
+                    var scrollSpace = timeScroll.Maximum - timeScroll.LargeChange + 1;
                     // Example: min 0, max 100, union 10..30 (width 20), so range 80; a fraction of
                     // 0.5 places the union start at 40, giving offset +30.
-                    var offset = scrollMinimum + (scrollRange * scroll.Value / scrollSpace) - visibleStartBase;
+                    var offset = scrollMinimum + (scrollRange * timeScroll.Value / scrollSpace) - visibleStartBase;
                     var oldSync = syncingView;
                     // Both logs move by the same offset, which keeps their relative alignment. The
                     // previous flag is restored in finally, so an exception cannot leave it set
@@ -403,14 +400,14 @@ namespace AutomotiveLogViewer
                     var graph = graphs[activeGraph];
                     var total = graph.FullEnd - graph.FullStart;
                     var width = graph.ViewEnd - graph.ViewStart;
-                    var space = scroll.Maximum - scroll.LargeChange + 1;
+                    var space = timeScroll.Maximum - timeScroll.LargeChange + 1;
                     // Example: full 0..100, width 20, Maximum 1000, LargeChange 100, so space 901;
                     // Value 0 gives 0..20 and Value 901 gives 80..100.
-                    var start = graph.FullStart + (total - width) * scroll.Value / space;
+                    var start = graph.FullStart + (total - width) * timeScroll.Value / space;
                     graph.SetVisibleRange(start, start + width);
                 }
             };
-            plotArea.Controls.Add(scroll, 0, 1);
+            plotArea.Controls.Add(timeScroll, 0, 1);
             split.Controls.Add(plotArea, 1, 0);
             // Run after all graph frames are in graphStack, because it lays out those rows.
             SetGraphCount();

@@ -265,7 +265,7 @@ namespace AutomotiveLogViewer {
             // ExportGraph.
             if (!license.IsLicensed) throw new InvalidOperationException("Save graphs PNG requires a paid serial.");
             // Captures the comparison layout when its tab is shown, otherwise the graph stack.
-            Control target = comparisonPage != null && views.SelectedTab == comparisonPage ? (Control)comparisonLayout : graphStack;
+            Control target = comparisonPage != null && views.SelectedTab == comparisonPage ? comparisonLayout : graphStack;
             using (Bitmap bitmap = new Bitmap(target.Width, target.Height)) {
                 using (Graphics graphics = Graphics.FromImage(bitmap)) DrawControlTree(target, graphics, Point.Empty);
                 bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
