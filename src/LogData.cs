@@ -250,13 +250,13 @@ namespace AutomotiveLogViewer {
     // Only alias names whose semantics are known. Other names must still match exactly.
     internal static string ChannelKey(string name) {
       // This generic suffix rule runs before the prefix rules, so it wins when both apply.
-      if(name.StartsWith("Native candidate: ", StringComparison.Ordinal) && name.EndsWith(" [single-log fixed-point candidate]", StringComparison.Ordinal))
-        return name.Substring("Native candidate: ".Length, name.Length - "Native candidate: ".Length - " [single-log fixed-point candidate]".Length);
+      if(name.StartsWith("Native candidate: ", StringComparison.Ordinal) && name.EndsWith(NativeLogInspector.FixedPointSuffix, StringComparison.Ordinal))
+        return name.Substring("Native candidate: ".Length, name.Length - "Native candidate: ".Length - NativeLogInspector.FixedPointSuffix.Length);
       if(name.StartsWith("Native candidate: TC.Target ", StringComparison.Ordinal)) return "TC.Target";
       if(name == "Native candidate: AIGN [single-log validated]") return "AIGN";
-      if(name.StartsWith("Native candidate: Turbocharger pressure (CSV-calibrated approximation) ", StringComparison.Ordinal)) return "TC.Press";
-      if(name.StartsWith("Native candidate: TPS (CSV scale; finer native resolution) ", StringComparison.Ordinal)) return "TPS";
-      if(name.StartsWith("Native candidate: Knock control (CSV-calibrated approximation) ", StringComparison.Ordinal)) return "KNK.CTRL";
+      if(name.StartsWith(NativeLogInspector.TurboPressurePrefix, StringComparison.Ordinal)) return "TC.Press";
+      if(name.StartsWith(NativeLogInspector.TpsPrefix, StringComparison.Ordinal)) return "TPS";
+      if(name.StartsWith(NativeLogInspector.KnockControlPrefix, StringComparison.Ordinal)) return "KNK.CTRL";
       if(name.StartsWith("Native candidate: MAF frequency (Hz) ", StringComparison.Ordinal)) return "MAF.Hz";
       if(name.StartsWith("Native candidate: Fuel status (code) ", StringComparison.Ordinal)) return "FUEL.STAT";
       if(name.StartsWith("Native candidate: Gear ", StringComparison.Ordinal)) return "GEAR";

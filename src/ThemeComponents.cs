@@ -36,7 +36,7 @@ namespace AutomotiveLogViewer {
             if (control is Button button) {
                 button.FlatStyle = FlatStyle.Flat;
                 button.FlatAppearance.BorderColor = Grid;
-                button.FlatAppearance.MouseOverBackColor = Color.FromArgb(48, 59, 75);
+                button.FlatAppearance.MouseOverBackColor = Grid;
                 button.FlatAppearance.MouseDownBackColor = Accent;
                 button.BackColor = Surface;
                 button.Cursor = Cursors.Hand;
@@ -94,7 +94,7 @@ namespace AutomotiveLogViewer {
         private static void DrawCombo(object sender, DrawItemEventArgs e) {
             var combo = (ComboBox)sender;
             bool selected = (e.State & DrawItemState.Selected) != 0;
-            using (var brush = new SolidBrush(selected ? Color.FromArgb(48, 59, 75) : Surface))
+            using (var brush = new SolidBrush(selected ? Grid : Surface))
                 e.Graphics.FillRectangle(brush, e.Bounds);
             // Index is -1 when there is no list item to draw, so the control's own text is shown
             // instead.
@@ -127,7 +127,7 @@ namespace AutomotiveLogViewer {
             public override Color ImageMarginGradientBegin => Surface;
             public override Color ImageMarginGradientMiddle => Surface;
             public override Color ImageMarginGradientEnd => Surface;
-            public override Color MenuItemSelected => Color.FromArgb(48, 59, 75);
+            public override Color MenuItemSelected => Grid;
             public override Color MenuItemBorder => Accent;
             public override Color MenuBorder => Grid;
             public override Color MenuItemSelectedGradientBegin => Surface;
