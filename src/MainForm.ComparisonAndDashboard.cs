@@ -54,7 +54,7 @@ namespace AutomotiveLogViewer
                 comparisonPage.Controls.Add(comparisonLayout);
                 AppTheme.Apply(comparisonPage);
             }
-            bool previous = syncingView, previousColors = syncingColors;
+            bool previous = syncingView, previousColors = syncingColors, unset = double.IsNaN(comparisonStarts[0]) || double.IsNaN(comparisonStarts[1]);
             syncingView = syncingColors = true;
             try
             {
@@ -67,7 +67,8 @@ namespace AutomotiveLogViewer
                     graph.SetLog(log, timeAxis);
                     graph.SetChannels(graphChannels[pair].Where(c => (c < log.PrimaryColumnCount) == (side == 0)).OrderBy(c => c), false);
                     for (int column = 0; column < log.Columns.Count; column++) graph.SetChannelColor(column, graphs[0].GetChannelColor(column));
-                    // An unset window shows the side's whole recording, shift included.
+                    // An unset window starts on the side's whole recording, shift included; ResetZoom
+                    // below then lines the sides up when a shift is set (not while loading).
                     if (double.IsNaN(comparisonStarts[side]))
                     {
                         comparisonStarts[side] = SourceStart(side) + (side == 0 ? primaryShift : secondShift);
@@ -87,6 +88,7 @@ namespace AutomotiveLogViewer
             UpdateExportScopeControl();
             UpdateStatus();
             UpdateZoomControls();
+            if (unset) ResetZoom();
         }
 
         private void ShowOverlay()

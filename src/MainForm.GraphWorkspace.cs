@@ -324,7 +324,8 @@ namespace AutomotiveLogViewer
 
         /// <summary>
         /// With one log, the primary shift moves its time and the graphs show the shifted log.
-        /// With a second log, both logs are combined again with the shifts from the boxes.
+        /// With a second log, both logs are combined again with the shifts from the boxes, and an
+        /// open comparison takes the windows that ResetZoom gives for those shifts.
         /// </summary>
         private async void ApplyAlignment()
         {
@@ -360,7 +361,7 @@ namespace AutomotiveLogViewer
             {
                 pendingAlignmentNotice = null;
                 applyingAlignment = loading = false;
-                if (!IsDisposed) { RefreshAlignment(); UpdateReferenceButtons(); }
+                if (!IsDisposed) { RefreshAlignment(); UpdateReferenceButtons(); if (comparisonReady && secondLog != null) ResetZoom(); }
             }
         }
 

@@ -123,6 +123,17 @@ namespace AutomotiveLogViewer.Tests
                 ui.Find<Button>("AutoAlignPeaks").PerformClick();
                 Ui.Pump(() => ui.Text("status").StartsWith("Alignment: primary 0.00 s / second -1.00 s"));
                 Assert.StartsWith("Auto alignment estimate: RPM peaks; second shift -1.00 s.", ui.Text("configurationNotice"));
+                // Side by side after the shift, then a shift while one side is zoomed: the pinned
+                // cursor reads the second log's sample at its own aligned time.
+                ui.Find<Button>("CompareCsv").PerformClick();
+                Ui.Mouse(ui.Graph(0), "OnMouseDown", 0.45);
+                Ui.Mouse(ui.Graph(0), "OnMouseUp", 0.45);
+                int secondTps = ui.Get<LogData>("log").Columns.FindIndex(c => c.Name == "Second log: TPS");
+                Assert.Equal(ui.Get<int>("selectedRow"), ui.Graph(0).ChannelCursor(secondTps));
+                ui.Find<TrackBar>("SecondZoomSlider").Value = 1500;
+                ui.Find<NumericUpDown>("SecondShiftSeconds").Value = -0.5M;
+                Ui.Pump(() => ui.Text("status").StartsWith("Alignment: primary 0.00 s / second -0.50 s"));
+                Assert.Equal(ui.Get<int>("selectedRow"), ui.Graph(0).ChannelCursor(secondTps));
 
                 ui.Start(ui.File("a.csv", Logs.Small.Replace("RPM", "Speed")), ui.File("b.csv", Logs.WithPeak(5)), ui.Paid());
                 ui.Find<Button>("AutoAlignPeaks").PerformClick();
